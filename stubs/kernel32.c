@@ -71,17 +71,17 @@ static void *open_object(const char *name, int create, off_t size, int state) {
         handle->name = strdup(path);
         if (state >= 0) {
             handle->sync = mmap(NULL, sizeof(struct sync), PROT_READ | PROT_WRITE, MAP_SHARED, fd, 0);
-        }
-        if (state >= 0 && fresh) {
-            pthread_mutexattr_t lockAttributes;
-            pthread_mutexattr_init(&lockAttributes);
-            pthread_mutexattr_setpshared(&lockAttributes, PTHREAD_PROCESS_SHARED);
-            pthread_mutex_init(&handle->sync->lock, &lockAttributes);
-            pthread_condattr_t conditionAttributes;
-            pthread_condattr_init(&conditionAttributes);
-            pthread_condattr_setpshared(&conditionAttributes, PTHREAD_PROCESS_SHARED);
-            pthread_cond_init(&handle->sync->signalled, &conditionAttributes);
-            handle->sync->state = state;
+            if (fresh) {
+                pthread_mutexattr_t lockAttributes;
+                pthread_mutexattr_init(&lockAttributes);
+                pthread_mutexattr_setpshared(&lockAttributes, PTHREAD_PROCESS_SHARED);
+                pthread_mutex_init(&handle->sync->lock, &lockAttributes);
+                pthread_condattr_t conditionAttributes;
+                pthread_condattr_init(&conditionAttributes);
+                pthread_condattr_setpshared(&conditionAttributes, PTHREAD_PROCESS_SHARED);
+                pthread_cond_init(&handle->sync->signalled, &conditionAttributes);
+                handle->sync->state = state;
+            }
         }
     }
     close(all);

@@ -58,8 +58,8 @@ public class ProgramTests {
         program.WaitForExit();
         var output = receiver.StandardOutput.ReadToEnd();
         receiver.WaitForExit();
-        var pixels = File.ReadAllBytes(file);
+        var image = File.ReadAllBytes(file);
         File.Delete(file);
-        return (output, pixels, error, program.ExitCode);
+        return (output, image, error, program.ExitCode);
     }
 }
