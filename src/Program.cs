@@ -106,7 +106,7 @@ internal static class DorredexVirtualCameraBridge {
                 // Rejects anything but tightly packed four-byte pixels up to 3840x2160, which is
                 // 33,177,600 bytes. A bad header ends the stream, because the byte position is no
                 // longer known.
-                if (magic != FrameMagic || width <= 0 || height <= 0 || byteLength != width * height * 4 || byteLength > MaxFrameBytes) {
+                if (magic != FrameMagic || width <= 0 || height <= 0 || byteLength != (long)width * height * 4 || byteLength > MaxFrameBytes) {
                     Console.Error.WriteLine("dorredex-camera-bridge-invalid-frame");
                     break;
                 }
@@ -230,8 +230,8 @@ internal static class DorredexVirtualCameraBridge {
         }
 
         // Any result other than WaitObject0 means the mutex was not taken, so nothing in the
-        // shared block is touched.
-        var lockResult = WaitForSingleObject(mutex, MutexModifyState);
+        // shared block is touched. The wait is kept to 1 ms so the polling loop does not stall.
+        var lockResult = WaitForSingleObject(mutex, 1);
         if (lockResult != WaitObject0) {
             // The poll in SendLatestFrameIfRequested already reset the request; it is signalled
             // again so the next loop pass retries.

@@ -26,6 +26,7 @@ public class ProgramTests {
     [InlineData(0x31584357, 1, 1, 4, 4, true)] // another magic
     [InlineData(FrameMagic, 1, 1, 8, 8, true)] // byte length is not width*height*4
     [InlineData(FrameMagic, 3841, 2160, 3841 * 2160 * 4, 0, true)] // larger than 3840x2160
+    [InlineData(FrameMagic, 0x40000001, 1, 4, 4, true)] // width*height*4 wraps to 4 in 32 bits
     [InlineData(FrameMagic, 1, 1, 4, 2, false)] // cut short by the end of input
     public void NothingAfterABadHeaderOrACutFrameIsSent(int magic, int width, int height, int byteLength, int pixelBytes, bool invalid) {
         var (output, file, error, exitCode) = Run(FrameA.Concat(Frame(magic, width, height, byteLength, new byte[pixelBytes])).ToArray());
