@@ -8,7 +8,7 @@ internal static class DorredexVirtualCameraBridge {
     private const int FrameHeaderSize = 16;
     private const int FrameMagic = 0x57435831;
     private const int MaxFrameBytes = 3840 * 2160 * 4;
-    private const int MaxSharedMemoryBytes = 3840 * 2160 * 4 * 2;
+    private const int MaxSharedMemoryBytes = MaxFrameBytes * 2;
     private const uint Synchronize = 0x00100000;
     private const uint MutexModifyState = 0x00000001;
     private const uint EventModifyState = 0x00000002;
