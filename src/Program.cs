@@ -247,7 +247,7 @@ internal static class DorredexVirtualCameraBridge {
             Marshal.WriteInt32(sharedView, 4, width);
             Marshal.WriteInt32(sharedView, 8, height);
             Marshal.WriteInt32(sharedView, 12, width);
-            Marshal.WriteInt32(sharedView, FrameHeaderSize, 0);
+            Marshal.WriteInt32(sharedView, 16, 0);
             Marshal.WriteInt32(sharedView, 20, 1);
             Marshal.WriteInt32(sharedView, 24, 0);
             Marshal.WriteInt32(sharedView, 28, 5000);
